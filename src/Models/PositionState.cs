@@ -2,6 +2,18 @@ using Avalonia.Media;
 
 namespace FD2GUI.Models;
 
+public enum PositionState
+{
+    LoggedOff,
+    Idle,
+    Dispensing,
+    EndOfTxn,
+    Calling,
+    Stopped,
+    Authorized,
+    Hidden,
+}
+
 /// <summary>
 /// Colour palette for <see cref="PositionState"/>.
 /// </summary>
