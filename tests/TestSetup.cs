@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Headless;
 using FD2GUI.Services;
@@ -29,5 +30,26 @@ public static class TestSetup
         settings.Current.ConfigToolPath = configToolPath;
         settings.Save();
         return folder;
+    }
+
+    /// <summary>
+    /// Writes the lines to a new positions file and points the server stand-in at it.
+    /// </summary>
+    public static string UsePositions(params string[] lines)
+    {
+        string file = Path.GetTempFileName();
+        File.WriteAllLines(file, lines);
+        Environment.SetEnvironmentVariable("FD2_POSITIONS", file);
+        return file;
+    }
+
+    /// <summary>
+    /// Lets the UI thread run until the condition holds, for at most five seconds.
+    /// </summary>
+    public static async Task<bool> WaitUntil(Func<bool> condition)
+    {
+        for (int i = 0; i < 100 && !condition(); i++)
+            await Task.Delay(50);
+        return condition();
     }
 }

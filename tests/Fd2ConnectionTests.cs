@@ -1,0 +1,103 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using FD2GUI.Models;
+using FD2GUI.ViewModels;
+using Xunit;
+
+namespace FD2GUI.Tests;
+
+/// <summary>
+/// Runs the main window's commands against the server stand-in, built beside the tests.
+/// </summary>
+public class Fd2ConnectionTests
+{
+    private static readonly string Fd2Service = Path.Combine(AppContext.BaseDirectory, "fd2service");
+
+    [AvaloniaFact]
+    public async Task StartConnectShowsThePositionsUntilDisconnectAndStop()
+    {
+        TestSetup.UseNewConfigFolder(Fd2Service);
+        string positions = TestSetup.UsePositions("1|1", "2|2", "6|3", "5|4");
+        var vm = new MainWindowViewModel();
+        var window = new Window();
+        try
+        {
+            await vm.StartFd2Async(window);
+            Assert.Equal("FD2 running", vm.StatusText);
+            await vm.StartFd2Async(window);
+            Assert.Single(Process.GetProcessesByName("fd2service"));
+
+            await vm.ConnectAsync(CancellationToken.None);
+            Assert.Equal("Connected", vm.StatusText);
+            Assert.True(await TestSetup.WaitUntil(() => vm.Tiles[0].Visible));
+            Assert.Equal(PositionState.Idle, vm.Tiles[0].State);
+            Assert.Equal(PositionState.Dispensing, vm.Tiles[1].State);
+            Assert.False(vm.Tiles[2].Visible);
+            Assert.True(vm.Tiles[3].Visible);
+            Assert.Equal(PositionState.Calling, vm.Tiles[3].State);
+            Assert.All(vm.Tiles.Skip(4), tile => Assert.False(tile.Visible));
+
+            File.WriteAllLines(positions, new[] { "9|1", "2|2", "6|3", "5|4" });
+            Assert.True(await TestSetup.WaitUntil(() => vm.Tiles[0].State == PositionState.Authorized));
+
+            vm.Disconnect();
+            Assert.Equal("Disconnected", vm.StatusText);
+            Assert.True(await TestSetup.WaitUntil(() => vm.Tiles.All(tile => !tile.Visible)));
+
+            vm.StopFd2();
+            Assert.Equal("FD2 stopped", vm.StatusText);
+            Assert.Empty(Process.GetProcessesByName("fd2service"));
+        }
+        finally
+        {
+            vm.Disconnect();
+            vm.StopFd2();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task ConnectRefusesABadPortAClosedPortAndAStoppedServer()
+    {
+        TestSetup.UseNewConfigFolder(Fd2Service);
+        TestSetup.UsePositions("1|1");
+        var vm = new MainWindowViewModel();
+        try
+        {
+            await vm.StartFd2Async(new Window());
+
+            vm.Port = "abc";
+            await vm.ConnectAsync(CancellationToken.None);
+            Assert.Equal("Enter a valid FD2 port.", vm.StatusText);
+
+            vm.Port = "1";
+            await vm.ConnectAsync(CancellationToken.None);
+            Assert.StartsWith("FD2 is starting or not accepting connections yet.", vm.StatusText);
+
+            vm.StopFd2();
+            vm.Port = "9100";
+            await vm.ConnectAsync(CancellationToken.None);
+            Assert.Equal("FD2 needs to be running before connecting.", vm.StatusText);
+        }
+        finally
+        {
+            vm.StopFd2();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task StartReportsAnExecutableThatIsGone()
+    {
+        TestSetup.UseNewConfigFolder(Path.Combine(Path.GetTempPath(), "gone", "fd2service"));
+        var vm = new MainWindowViewModel();
+
+        await vm.StartFd2Async(new Window());
+
+        Assert.Equal("FD2 failed: Executable not found.", vm.StatusText);
+    }
+}
