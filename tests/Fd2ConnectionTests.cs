@@ -91,6 +91,42 @@ public class Fd2ConnectionTests
     }
 
     [AvaloniaFact]
+    public async Task PositionDetailsComeFromTheServerAndAShortReplyKeepsThem()
+    {
+        TestSetup.UseNewConfigFolder(Fd2Service);
+        string positions = TestSetup.UsePositions(
+            "1|1",
+            "2|2|3|0|50.00|Card|12.34|7.890|1|1|1|0|0|1|1|0|1|0|0|0|0|0|0|0|0|");
+        var vm = new MainWindowViewModel();
+        try
+        {
+            await vm.StartFd2Async(new Window());
+            await vm.ConnectAsync(CancellationToken.None);
+            var info = new PositionInfoViewModel(2);
+            info.Attach(vm.Hub!);
+
+            Assert.True(await TestSetup.WaitUntil(() => info.SaleAmount == "12.34"));
+            Assert.Equal("7.890", info.SaleVolume);
+            Assert.Equal("3", info.SaleHose);
+            Assert.Equal("Card", info.SaleMOP);
+            Assert.Equal("50.00", info.AuthorizedLimit);
+            Assert.Equal("Unknown", info.AuthorizedMOP);
+            Assert.True(info.LoggedOn && info.Armed && info.Authorized && info.FuelFlowing && info.OffHook && info.Stopped);
+            Assert.False(info.DriveAway || info.SaleReady);
+
+            File.WriteAllLines(positions, new[] { "1|1", "2|2|3|0|0.00|Card|0.00" });
+            await Task.Delay(2500);
+            Assert.Equal("12.34", info.SaleAmount);
+            info.Detach();
+        }
+        finally
+        {
+            vm.Disconnect();
+            vm.StopFd2();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task StartReportsAnExecutableThatIsGone()
     {
         TestSetup.UseNewConfigFolder(Path.Combine(Path.GetTempPath(), "gone", "fd2service"));
