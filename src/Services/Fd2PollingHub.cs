@@ -46,10 +46,9 @@ public sealed class Fd2PollingHub
         cts = new CancellationTokenSource();
         var ct = cts.Token;
 
-        #region Simulator code
-        var task = Task.Run(async () =>
+        Task.Run(async () =>
         {
-            // Give the socket a moment to come up after we flip the simulator to running
+            // Give the socket a moment to come up after connecting
             await Task.Delay(120, ct).ConfigureAwait(false);
 
             // Cancellation also ends the loop through the exception thrown by the awaited delays
@@ -103,11 +102,10 @@ public sealed class Fd2PollingHub
                     await Task.Delay(40, ct).ConfigureAwait(false);
                 }
 
-                // 3) Cycle delay - sim is fast, don't flood the UI
+                // 3) Cycle delay - don't flood the UI
                 await Task.Delay(1000, ct).ConfigureAwait(false);
             }
         }, ct);
-        #endregion
     }
 
     public void Stop()
