@@ -24,7 +24,7 @@ public sealed class FdsProcessService
     };
 
     private Process? launched;
-    private string launchedPath = null!;
+    private string? launchedPath;
     /// <summary>
     /// Reset at the start of every StartIfNeededAsync and set on every false return.
     /// </summary>
@@ -120,7 +120,7 @@ public sealed class FdsProcessService
             }
             else if (IsMac())
             {
-                if (Directory.Exists(fullPath) && SafeLower(Path.GetExtension(fullPath)) == ".app")
+                if (Directory.Exists(fullPath) && ext == ".app")
                 {
                     // A .app bundle is a directory. -n asks open for a new instance even if one is
                     // already running.
@@ -340,7 +340,7 @@ public sealed class FdsProcessService
 
         // Clearing both means the next StopAll uses the default-name branch.
         launched = null;
-        launchedPath = null!;
+        launchedPath = null;
     }
 
     /// <summary>
@@ -419,7 +419,7 @@ public sealed class FdsProcessService
         {
             var nameOnly = Path.GetFileNameWithoutExtension(path);
             // "FD2" is used when the path has no file name part.
-            return string.IsNullOrWhiteSpace(nameOnly) ? "FD2" : nameOnly!;
+            return string.IsNullOrWhiteSpace(nameOnly) ? "FD2" : nameOnly;
         }
         catch
         {
