@@ -11,7 +11,7 @@ public static class ExecutablePicker
     /// <summary>
     /// Returns the chosen local path, or an empty string when nothing usable is picked; never null.
     /// </summary>
-    public static async Task<string> PickFd2Async(IStorageProvider storage, string title)
+    public static async Task<string> PickExecutableAsync(IStorageProvider storage, string title)
     {
         // macOS apps are directories; folder picker lets user choose .app
         if (IsMac())

@@ -198,7 +198,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 
         if (string.IsNullOrWhiteSpace(path))
         {
-            path = await ExecutablePicker.PickFd2Async(window.StorageProvider, "Select FD2 executable or .app");
+            path = await ExecutablePicker.PickExecutableAsync(window.StorageProvider, "Select FD2 executable or .app");
             if (string.IsNullOrWhiteSpace(path))
             {
                 StatusText = "FD2 path not set";
@@ -231,7 +231,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         string path = settings.Current.ConfigToolPath;
         if (string.IsNullOrWhiteSpace(path))
         {
-            path = await ExecutablePicker.PickFd2Async(window.StorageProvider, "Select Config Tool executable or .app");
+            path = await ExecutablePicker.PickExecutableAsync(window.StorageProvider, "Select Config Tool executable or .app");
             if (string.IsNullOrWhiteSpace(path))
             {
                 StatusText = "Config Tool path not set";
