@@ -2,11 +2,14 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using FD2GUI.Models;
+using FD2GUI.Services;
 using FD2GUI.ViewModels;
 using Xunit;
 
@@ -123,6 +126,28 @@ public class Fd2ConnectionTests
         {
             vm.Disconnect();
             vm.StopFd2();
+        }
+    }
+
+    [Fact]
+    public async Task AClientWhoseSendFailedCanReconnect()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var client = new Fd2Client();
+        try
+        {
+            await client.ConnectAsync("127.0.0.1", port, CancellationToken.None);
+            Assert.Null(await client.SendAsync("GETPOSITIONSTATUS", new CancellationTokenSource(50).Token));
+
+            Assert.True(await client.TryReconnectAsync("127.0.0.1", port, CancellationToken.None));
+            Assert.NotNull(await client.SendAsync("GETPOSITIONSTATUS", CancellationToken.None));
+        }
+        finally
+        {
+            client.Disconnect();
+            listener.Stop();
         }
     }
 

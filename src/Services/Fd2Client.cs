@@ -22,6 +22,12 @@ public sealed class Fd2Client
     /// </summary>
     private volatile bool reconnecting;
 
+    /// <summary>
+    /// Set while TryReconnectAsync runs, apart from reconnecting so that a failed send does not
+    /// block the reconnect meant to recover from it.
+    /// </summary>
+    private volatile bool reconnectRunning;
+
     public bool Connected => tcp != null && tcp.Connected;
 
     public async Task ConnectAsync(string ip, int port, CancellationToken ct)
@@ -93,8 +99,9 @@ public sealed class Fd2Client
 
     public async Task<bool> TryReconnectAsync(string ip, int port, CancellationToken ct)
     {
-        // A reconnect requested while the flag is set returns false at once.
-        if (reconnecting) return false;
+        // A reconnect requested while another is running returns false at once.
+        if (reconnectRunning) return false;
+        reconnectRunning = true;
         reconnecting = true;
         try
         {
@@ -102,7 +109,7 @@ public sealed class Fd2Client
             return true;
         }
         catch { return false; }
-        finally { reconnecting = false; }
+        finally { reconnecting = false; reconnectRunning = false; }
     }
 
     public void Disconnect()

@@ -123,8 +123,9 @@ public sealed class FdsProcessService
                 if (Directory.Exists(fullPath) && ext == ".app")
                 {
                     // A .app bundle is a directory. -n asks open for a new instance even if one is
-                    // already running.
-                    var psiApp = new ProcessStartInfo("/usr/bin/open", "-n \"" + fullPath + "\"")
+                    // already running, and -W keeps open running until that instance quits, so the
+                    // exit check below sees the app and not the helper.
+                    var psiApp = new ProcessStartInfo("/usr/bin/open", "-n -W \"" + fullPath + "\"")
                     {
                         UseShellExecute = false,
                         CreateNoWindow = true,
